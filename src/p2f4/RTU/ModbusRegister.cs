@@ -56,7 +56,7 @@ namespace it.dratefen.modbus
             switch (Type)
             {
                 case ModbusDataType.INT16:
-                    Value = NewValue[0];
+                    Value = (short)NewValue[0];
                     break;
                 case ModbusDataType.UINT16:
                     Value = NewValue[0];

@@ -32,8 +32,8 @@ namespace it.dratefen.modbus
         protected static Parity Parity = Parity.None;        
         protected static StopBits Stop = StopBits.One;
 
-        protected static string IP = "";
-        protected static int Port = 502;
+        public static string IP = "";
+        public static int Port = 502;
 
         public static ushort[] Connect(
                     string PORT,
