@@ -61,12 +61,7 @@ namespace Modbus.Device
 
         protected override void Send(byte slave, byte[] pdu)
         {
-            byte[] frame = new byte[pdu.Length + 3];
-            frame[0] = slave;
-            pdu.CopyTo(frame, 1);
-            ushort crc = Crc16.Compute(frame, frame.Length - 2);
-            frame[frame.Length - 2] = (byte)crc;
-            frame[frame.Length - 1] = (byte)(crc >> 8);
+            byte[] frame = Crc16.Frame(slave, pdu);
             _port.DiscardInBuffer();
             _port.Write(frame, 0, frame.Length);
         }
@@ -79,8 +74,7 @@ namespace Modbus.Device
             byte[] frame = new byte[3 + rest + 2];
             head.CopyTo(frame, 0);
             ReadExactly(Stream, rest + 2).CopyTo(frame, 3);
-            ushort crc = Crc16.Compute(frame, frame.Length - 2);
-            if (frame[frame.Length - 2] != (byte)crc || frame[frame.Length - 1] != (byte)(crc >> 8))
+            if (Crc16.Compute(frame, frame.Length) != 0)
                 throw new IOException("Bad CRC in answer");
             if (frame[0] != slave)
                 throw new IOException(String.Format("Answer from slave {0} instead of {1}", frame[0], slave));

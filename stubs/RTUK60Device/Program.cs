@@ -102,12 +102,7 @@ namespace it.dratefen.rtuk60device
                     continue;
                 }
                 byte[] answer = Process(frame.AsSpan(1, Math.Max(1, frame.Length - 3)).ToArray());
-                byte[] reply = new byte[answer.Length + 3];
-                reply[0] = head[0];
-                answer.CopyTo(reply, 1);
-                ushort crc = Crc16.Compute(reply, reply.Length - 2);
-                reply[reply.Length - 2] = (byte)crc;
-                reply[reply.Length - 1] = (byte)(crc >> 8);
+                byte[] reply = Crc16.Frame(head[0], answer);
                 stream.Write(reply, 0, reply.Length);
             }
         }
