@@ -64,6 +64,15 @@ namespace it.dratefen.modbus.tests
                 return writes.GetRange(from, writes.Count - from);
         }
 
+        // Stops the K60 on TCP and starts it again after a second, as when it is switched off and on.
+        public void RestartTcpK60()
+        {
+            _devices[0].Kill();
+            _devices[0].WaitForExit();
+            Thread.Sleep(1000);
+            TcpWrites = Start(K60_PORT.ToString());
+        }
+
         public void UseTcp(int port)
         {
             RTUManager.Mode = ConnectionMode.TCPIP;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading.Tasks;
 using it.dratefen.types;
 using Xunit;
 
@@ -151,6 +152,33 @@ namespace it.dratefen.modbus.tests
         }
 
         [Fact]
+        public void UpdateFWGetsThroughAFailedTryAndADeviceRestart()
+        {
+            string image = Path.GetTempFileName();
+            File.WriteAllBytes(image, new byte[0x80000]);
+            TestWorker failed = new TestWorker();
+            Assert.False(IdentifyTcp(DeviceFixture.OTHER_PORT));
+            RTUK60.UpdateFW(image, failed);
+            Assert.Equal("ERROR ERROR_GENERIC RTU not found! [00]", failed.Messages.Last());
+
+            Assert.True(IdentifyTcp(DeviceFixture.K60_PORT));
+            List<string> before = _devices.TcpWrites;
+            int from = before.Count;
+            Task restart = Task.Run(() =>
+            {
+                while (DeviceFixture.After(before, from).Count < 100) { }
+                _devices.RestartTcpK60();
+            });
+            RTUK60.UpdateFW(image, _worker);
+            restart.Wait();
+
+            Assert.Equal("OK UPDATING_DONE ", _worker.Messages.Last());
+            List<string> after = DeviceFixture.After(_devices.TcpWrites, 1);
+            Assert.Equal(new[] { "WRITE 9000: 64258", "WRITE 9000: 1" }, after.Skip(after.Count - 2));
+            Assert.InRange(DeviceFixture.After(before, from).Count - 3 + after.Count - 2, 4096, 4097);
+        }
+
+        [Fact]
         public void DeclinedUpdateWritesNothing()
         {
             Assert.True(IdentifyTcp(DeviceFixture.K60_PORT));
@@ -173,6 +201,10 @@ namespace it.dratefen.modbus.tests
             _devices.UseTcp(DeviceFixture.K60_PORT);
             RTUManager.RTUFileName = "missing.csv";
             Assert.False(Identify(""));
+            Assert.Equal("Unable to load model", RTUManager.LastError);
+            Assert.False(RTUManager.SendData(new Dictionary<string, string> { { "SETPOINT", "1" } }, _worker));
+            Assert.Empty(RTUManager.GetData(_worker));
+            Assert.Null(RTUK60.ReadTestRegs(_worker));
             Assert.Equal("Unable to load model", RTUManager.LastError);
         }
 

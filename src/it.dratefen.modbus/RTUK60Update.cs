@@ -121,7 +121,7 @@ namespace it.dratefen.modbus
             int fwupd;
                  
             // LOAD THE UPDATE FILE
-            file = new BinaryReader(File.Open(this.Filename, FileMode.Open));
+            file = new BinaryReader(File.Open(this.Filename, FileMode.Open, FileAccess.Read));
                             
             // READ INFO FROM FIRMWARE
             frm = new FirmwareInfo();
@@ -173,16 +173,15 @@ namespace it.dratefen.modbus
         private void background_DoUpdate(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = sender as BackgroundWorker;
+            BinaryReader file = null;
+            RTUModel RTUModel = null;
             try
             {
 
                 if (Filename != null && File.Exists(Filename))
                 {
-                    BinaryReader file;
-                    RTUModel RTUModel;
-
                     // LOAD THE UPDATE FILE
-                    file = new BinaryReader(File.Open(this.Filename, FileMode.Open));
+                    file = new BinaryReader(File.Open(this.Filename, FileMode.Open, FileAccess.Read));
                     RTUModel = RTUManager.CreateConnection(1000);
                     if(RTUModel == null){
                         throw(new Exception("Unable to load model!"));
@@ -245,7 +244,7 @@ namespace it.dratefen.modbus
                                         offset += 128;
                                         worker.ReportProgress(2 + (((offset*98) + (maxbytes/2)) / maxbytes),String.Format("{0:n}/{1:n} Bytes",128*count,full_size));
                                         
-                                        retry = 1;
+                                        retry = 40;
                                         sent = true;
                                     }
                                     else
@@ -264,6 +263,7 @@ namespace it.dratefen.modbus
                         file.Close();
                         
                     }
+                    if (e.Cancel) return;
                     Filename = null;
                     
 
@@ -285,6 +285,8 @@ namespace it.dratefen.modbus
             catch (Exception ex)
             {
                 Form.HideForm();
+                if (file != null) file.Close();
+                if (RTUModel != null) RTUModel.Free();
                 Logger.Add(LogLevel.DEBUG, "ERROR: "+ex.Message, ex);
                 throw(new Exception(ex.Message));
             }

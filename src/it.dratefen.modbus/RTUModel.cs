@@ -139,6 +139,7 @@ namespace it.dratefen.modbus
         public bool SendRegisters(IWorkerForm Worker)
         {
             int count = 0;
+            bool res = true;
 
             Worker.Update(0, MessageID.UPDATING_CHECK_FW, "");
             Connect();
@@ -148,7 +149,7 @@ namespace it.dratefen.modbus
                 if(mr.Updated){
                   Logger.Add(LogLevel.DEBUG,String.Format("Sending {0}:{1}.{2} = {3}",mr.Tag,mr.RegAddress,mr.Lenght,mr.Value));
                 
-                    _connection.WriteHoldingRegisters(mr.RegAddress, mr.GetValue());
+                    res &= _connection.WriteHoldingRegisters(mr.RegAddress, mr.GetValue());
                     mr.Updated = false;
                 }
                 else
@@ -162,7 +163,7 @@ namespace it.dratefen.modbus
 
             Worker.Update(0, MessageID.UPDATING_CLOSE, "");
             _connection.Close();
-            return _lastex==null;
+            return res;
         }
 
         public void Free()
@@ -177,9 +178,9 @@ namespace it.dratefen.modbus
         public bool SendRegister(ushort Reg, ushort Value)
         {
             Connect();
-            _connection.WriteHoldingRegister(Reg, Value);
+            bool res = _connection.WriteHoldingRegister(Reg, Value);
             Close();
-            return _lastex == null;
+            return res;
         }
 
         public ushort[] ReadRegisters(ushort Reg, ushort Count)
@@ -193,9 +194,9 @@ namespace it.dratefen.modbus
         public bool SendRegisters(ushort Reg, ushort[] Value, bool AutoOpen=true)
         {
             Connect();
-            _connection.WriteHoldingRegisters(Reg, Value);
+            bool res = _connection.WriteHoldingRegisters(Reg, Value);
             Close();
-            return true;
+            return res;
         }
 
         public void Connect()

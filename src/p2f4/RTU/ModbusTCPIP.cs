@@ -41,6 +41,8 @@ namespace it.dratefen.modbus
 
         public override bool Connect()
         {
+            if (_TCPClient != null && !_TCPClient.Connected)
+                Close();
             if (_TCPClient == null)
                 _TCPClient = new TcpClient(_Address, _Port);
 

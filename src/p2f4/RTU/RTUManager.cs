@@ -109,7 +109,10 @@ namespace it.dratefen.modbus
                 return Reg;
             }
             else
+            {
+                LastError = "Unable to load model";
                 return null;
+            }
         }
 
         public static bool SendData(Dictionary<string, string> Values, IWorkerForm Worker)
@@ -117,6 +120,8 @@ namespace it.dratefen.modbus
             LastError = "";
 
             RTUModel Reg = CreateConnection(1000);
+            if (Reg == null)
+                return false;
             foreach (string Name in Values.Keys)
                 Reg.SetRegister(Name, Values[Name]);
 
@@ -134,6 +139,8 @@ namespace it.dratefen.modbus
             Dictionary<string, string> res = new Dictionary<string, string>();
 
             RTUModel Reg = CreateConnection(1000);
+            if (Reg == null)
+                return res;
             bool ok = Reg.ReceiveRegister(Worker);
             if (!ok)
             {
@@ -245,6 +252,8 @@ namespace it.dratefen.modbus
         public static ushort[] ReadTestRegs(IWorkerForm Worker)
         {
             RTUModel Reg = CreateConnection(1000);
+            if (Reg == null)
+                return null;
             if (_commands.Count > 0)
             {
                 Logger.Add(LogLevel.DEBUG, String.Format("Sending commands: {0}", _commands.Count), null);
