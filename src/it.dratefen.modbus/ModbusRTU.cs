@@ -55,14 +55,12 @@ namespace it.dratefen.modbus
 
         public override ushort[] ReadHoldingRegisters(ushort from, ushort count)
         {
-            ushort[] response = _Modbus.ReadHoldingRegisters(SlaveID, from, count);
-            return response;
+            return _Modbus.ReadHoldingRegisters(SlaveID, from, count);
         }
 
         public override ushort ReadHoldingRegister(ushort from, ushort data)
         {
-            ushort[] response = _Modbus.ReadHoldingRegisters(SlaveID, from, 1);
-            return response[0];
+            return _Modbus.ReadHoldingRegisters(SlaveID, from, 1)[0];
         }
 
         public override bool WriteHoldingRegisters(ushort from, ushort[] data)

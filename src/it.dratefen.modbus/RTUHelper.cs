@@ -144,7 +144,7 @@ namespace it.dratefen.modbus
                     if (bute.Length > 0 && bute.Length < Size * 2)
                     {
                         k = 1;
-                        data[0] = (ushort)((ushort)bute.Length + (bute[0] << 8));
+                        data[0] = (ushort)(bute.Length + (bute[0] << 8));
                         for (i = 1; i < Size; i++)
                         {
                             if (k < bute.Length)
@@ -178,7 +178,7 @@ namespace it.dratefen.modbus
                     {
                         if (k < bute.Length)
                         {
-                            data[i] = (ushort)((ushort)bute[k++] << 8);
+                            data[i] = (ushort)(bute[k++] << 8);
                             if (k < bute.Length)
                                 data[i] += bute[k++];
                         }
@@ -217,7 +217,7 @@ namespace it.dratefen.modbus
 
             if (RTUHelper.MSB_MCU)
             {
-                sizeString = (int)Value[0] >> 8;
+                sizeString = Value[0] >> 8;
                 if (sizeString > 0)
                 {
                     datas = new byte[sizeString];
@@ -227,9 +227,9 @@ namespace it.dratefen.modbus
                     while (i < Value.Length)
                     {
                         if (j < sizeString)
-                            datas[j++] = (byte)(((byte)(Value[i] >> 8)) & 0xff);
+                            datas[j++] = (byte)((Value[i] >> 8) & 0xff);
                         if (j < sizeString)
-                            datas[j++] = (byte)(((byte)Value[i]) & 0xff);
+                            datas[j++] = (byte)(Value[i] & 0xff);
                         else break;
                         i++;
                     }
@@ -239,7 +239,7 @@ namespace it.dratefen.modbus
             }
             else
             {
-                sizeString = (int)Value[0] & 0xff;
+                sizeString = Value[0] & 0xff;
                 if (sizeString > 0)
                 {
                     datas = new byte[sizeString];
@@ -249,9 +249,9 @@ namespace it.dratefen.modbus
                     while (i < Value.Length)
                     {
                         if (j < sizeString)
-                            datas[j++] = (byte)(((byte)Value[i]) & 0xff);
+                            datas[j++] = (byte)(Value[i] & 0xff);
                         if (j < sizeString)
-                            datas[j++] = (byte)(((byte)(Value[i] >> 8)) & 0xff);
+                            datas[j++] = (byte)((Value[i] >> 8) & 0xff);
                         else break;
                         i++;
                     }
@@ -269,7 +269,7 @@ namespace it.dratefen.modbus
 
             if (RTUHelper.MSB_MCU)
             {
-                sizeString = (int)Value[0] >> 8;
+                sizeString = Value[0] >> 8;
                 if (sizeString > 0)
                 {
                     datas = new byte[sizeString];
@@ -278,7 +278,7 @@ namespace it.dratefen.modbus
                     while (k < Value.Length)
                     {
                         if (j < sizeString)
-                            datas[j++] = (byte)((byte)(Value[k] >> 8) & 0xff);
+                            datas[j++] = (byte)((Value[k] >> 8) & 0xff);
                         if (j < sizeString)
                             datas[j++] = (byte)(Value[k] & 0xff);
                         else break;
@@ -312,11 +312,11 @@ namespace it.dratefen.modbus
 
             if (RTUHelper.MSB_MCU)
             {
-                val = (((int)Value[1] & 0xffff) << 16) + ((int)Value[0] & 0xffff);
+                val = ((Value[1] & 0xffff) << 16) + (Value[0] & 0xffff);
            }
             else
             {
-                val = (((int)Value[0] & 0xffff) << 16) + ((int)Value[1] & 0xffff);
+                val = ((Value[0] & 0xffff) << 16) + (Value[1] & 0xffff);
             }
             byte[] bytes = BitConverter.GetBytes(val);
             return BitConverter.ToSingle(bytes, 0);
@@ -328,7 +328,7 @@ namespace it.dratefen.modbus
             {
                 if (Value != null)
                 {
-                    return (((int)Value[1] & 0xffff) << 16) + ((int)Value[0] & 0xffff);
+                    return ((Value[1] & 0xffff) << 16) + (Value[0] & 0xffff);
                 }
                 return -1;
             }
@@ -336,7 +336,7 @@ namespace it.dratefen.modbus
             {
                 if (Value != null)
                 {
-                    return (((int)Value[0] & 0xffff) << 16) + ((int)Value[1] & 0xffff);
+                    return ((Value[0] & 0xffff) << 16) + (Value[1] & 0xffff);
                 }
                 return -1;
             }
@@ -374,7 +374,7 @@ namespace it.dratefen.modbus
         public static ushort[] UInt16ToReg(UInt16 Value)
         {
             ushort[] data = new ushort[1];
-            data[0] = (ushort)Value;
+            data[0] = Value;
             return data;
         }
         #endregion

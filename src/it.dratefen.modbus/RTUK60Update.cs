@@ -226,7 +226,7 @@ namespace it.dratefen.modbus
                         while (bytes.Length == 4096)
                         {
                             pos = 0;
-                            for (int i1 = 0; i1 < 32; i1++)
+                            for (int chunk = 0; chunk < 32; chunk++)
                             {
                                 if (worker.CancellationPending)
                                 {

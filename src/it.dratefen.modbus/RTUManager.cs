@@ -267,7 +267,7 @@ namespace it.dratefen.modbus
                 _commands.Clear();
             }
             else
-                Logger.Add(LogLevel.DEBUG, String.Format("No commands to send."), null);
+                Logger.Add(LogLevel.DEBUG, "No commands to send.", null);
 
             ushort[] data = Reg.ReadRegisters(DEVICE_TEST_REG, DEVICE_TEST_LEN);
 

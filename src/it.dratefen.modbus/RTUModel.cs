@@ -32,7 +32,6 @@ namespace it.dratefen.modbus
         public bool Load(string ModelFileName)
         {
             string[] regsel;
-            string line;
             ushort tmplen;
 
             try
@@ -44,10 +43,8 @@ namespace it.dratefen.modbus
                 }
 
                 string[] lines = System.IO.File.ReadAllLines(ModelFileName);
-                foreach (string s in lines)
+                foreach (string line in lines)
                 {
-                    line = s;
-
                     if (line.Trim() != "") // skip empty lines
                     {
                         regsel = line.Trim().Split(',');
