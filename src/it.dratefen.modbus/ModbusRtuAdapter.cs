@@ -14,7 +14,7 @@ namespace it.dratefen.modbus
         private byte slave = 1;
         private int rate = 115200;
         private int bits = 8;
-        private int retries = 5;
+        private int retries = RETRY;
         private StopBits stop = StopBits.One;
         private int timeout = TIMEOUT;
         private bool debug = true;
@@ -111,7 +111,6 @@ namespace it.dratefen.modbus
                 port.Open();
                 master = ModbusSerialMaster.CreateRtu(port);
                 master.Transport.Retries = retries;
-                master.Transport.Retries = retries;
                 master.Transport.ReadTimeout = timeout;
                 master.Transport.WriteTimeout = timeout;
 
@@ -158,7 +157,6 @@ namespace it.dratefen.modbus
             {
                 master.Transport.ReadTimeout = timeout;
                 master.Transport.WriteTimeout = timeout;
-                master.Transport.Retries = retries;
                 master.Transport.Retries = retries;
             }
         }
